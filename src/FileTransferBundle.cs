@@ -162,11 +162,11 @@ namespace VelleTix
             }
         }
 
-        internal static async Task<FileTransferBundle> ReadOfferAsync(IFileTransferConnection connection, CancellationToken token, int seconds = 30)
+        internal static async Task<FileTransferBundle> ReadOfferAsync(IFileTransferConnection connection, CancellationToken token, int timeoutSeconds = 30)
         {
             using (var deadline = CancellationTokenSource.CreateLinkedTokenSource(token))
             {
-                deadline.CancelAfter(TimeSpan.FromSeconds(seconds));
+                deadline.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
                 try
                 {
                     byte[] header = await connection.ReadAsync(deadline.Token).ConfigureAwait(false);

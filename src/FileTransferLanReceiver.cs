@@ -339,20 +339,4 @@ namespace VelleTix
             }
         }
     }
-
-    /// <summary>
-    /// Carries a fixed user-facing message and keeps diagnostic detail separately in Diagnostic.
-    /// </summary>
-    internal sealed class FileTransferDirectTimeoutException : TimeoutException
-    {
-        internal const string UserMessage = "已配对，无线直连未建立。";
-
-        internal string Diagnostic { get; }
-
-        internal FileTransferDirectTimeoutException(string diagnostic)
-            : base(UserMessage)
-        {
-            Diagnostic = diagnostic;
-        }
-    }
 }

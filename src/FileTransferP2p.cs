@@ -385,7 +385,7 @@ namespace VelleTix
                     while (true)
                     {
                         token.ThrowIfCancellationRequested();
-                        manager.PollEvents(512);
+                        manager.PollEvents();
                         if (transportFailure != null) throw transportFailure;
                         long now = clock.ElapsedMilliseconds;
                         // ManualUpdate always gets at least 1 ms so LiteNetLib timers advance on a
@@ -512,7 +512,7 @@ namespace VelleTix
             {
                 // Once connected, unconnected traffic is ignored. Anything over 320 bytes is
                 // dropped before parsing.
-                if (peer != null || type != UnconnectedMessageType.Basic || reader.AvailableBytes > 320) return;
+                if (peer != null || type != UnconnectedMessageType.BasicMessage || reader.AvailableBytes > 320) return;
                 if (server.Equals(remote))
                 {
                     OnRendezvousMessage(Encoding.ASCII.GetString(reader.GetRemainingBytes()));
@@ -658,7 +658,7 @@ namespace VelleTix
                 // The sender keeps only the peer it dialled for that endpoint. The receiver keeps
                 // only the endpoint it accepted. Every other connection is dropped.
                 bool isExpected = sender
-                    ? attempts.TryGetValue(remote, out attempt) && attempt.Peer == remote
+                    ? attempts.TryGetValue(new IPEndPoint(remote.Address, remote.Port), out attempt) && attempt.Peer == remote
                     : acceptedIncomingEndpoint != null && acceptedIncomingEndpoint.Equals(remote);
                 if (peer != null || !isExpected)
                 {
@@ -679,7 +679,7 @@ namespace VelleTix
                     return;
                 }
                 ConnectionAttempt attempt;
-                if (!sender || peer != null || remote == null || !attempts.TryGetValue(remote, out attempt) ||
+                if (!sender || peer != null || remote == null || !attempts.TryGetValue(new IPEndPoint(remote.Address, remote.Port), out attempt) ||
                     attempt.Peer != remote) return;
                 attempt.Peer = null;
                 attempt.RetryAt = clock.ElapsedMilliseconds + 650;

@@ -1071,6 +1071,23 @@ namespace VelleTix.utils
         }
 
         /// <summary>
+        /// The todo part of a pass: push (when uploading), then pull. A push the server turned
+        /// down until the newest todos are downloaded is tried again after the pull, and on later
+        /// passes until it goes through.
+        /// </summary>
+        private async Task SyncTodos(bool upload,CancellationToken cancel)
+        {
+            int version=await api.TodoSyncVersion(cancel);
+            if(upload&&!retryTodos)todoStatus=await PushTodosOrRetry(version,cancel);
+            if(version>=1)await TodoCloudDownload.Pull(api,Session,cancel);
+            if(retryTodos)todoStatus=await PushTodosOrRetry(version,cancel);
+        }
+        private async Task<string> PushTodosOrRetry(int version,CancellationToken cancel)
+        {
+            try{var status=await PushTodos(version,cancel);retryTodos=false;return status;}
+            catch(IOException error)when(!(error is InvalidDataException)){retryTodos=true;return error.Message;}
+        }
+        /// <summary>
         /// Limits: text must be non-blank, contain no NUL and be at most 262144 UTF-8 bytes; notes
         /// at most 32768. Skipped items are never acknowledged, so they stay pending locally.
         /// Details are sent only for version 2 or later.

@@ -1,4 +1,3 @@
-using VelleTix.Model;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -31,7 +31,7 @@ internal static class Storage
 
     public static void NotifyNotesChanged() => NotesChanged?.Invoke();
 
-    public static void Write(string path, Action<string> writer)
+    public static void Write(string path, Action<string> writer, bool keepBackup = true)
     {
         // GetFullPath lets a bare file name still yield a directory to create.
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
@@ -46,7 +46,7 @@ internal static class Storage
             using (var output = new FileStream(temp, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                 output.Flush(true);
             // Replace keeps the previous version as .bak, the generation ReadJson falls back to.
-            if (File.Exists(path)) File.Replace(temp, path, path + ".bak");
+            if (File.Exists(path)) File.Replace(temp, path, keepBackup ? path + ".bak" : null);
             else File.Move(temp, path);
         }
         finally
@@ -59,7 +59,7 @@ internal static class Storage
 
     public static void WriteText(string path, string text) => Write(path, temp => File.WriteAllText(temp, text));
 
-    public static T ReadJson<T>(string path, Func<T> empty)
+    public static T ReadJson<T>(string path, Func<T> empty, bool restoreBackup = true)
     {
         // A missing file with no backup means "no data yet", not damage.
         if (!File.Exists(path) && !File.Exists(path + ".bak")) return empty();
@@ -73,7 +73,7 @@ internal static class Storage
                     ?? throw new InvalidDataException("文件内容为空：" + candidate);
                 // When the backup is used, the damaged main file is kept under a unique name and
                 // then overwritten by the backup. Incognito writes nothing.
-                if (candidate != path && !Incognito)
+                if (candidate != path && restoreBackup && !Incognito)
                 {
                     if (File.Exists(path)) File.Copy(path, path + ".damaged-" + Guid.NewGuid().ToString("N"));
                     File.Copy(candidate, path, true);
@@ -87,6 +87,37 @@ internal static class Storage
         }
         throw new InvalidDataException("数据文件损坏，已保留原文件，请从备份恢复：" + path, firstError);
     }
+
+    /// <summary>
+    /// A note's own file and its companions, as suffixes of the .rtf path.
+    /// </summary>
+    public static IEnumerable<string> NoteFileSuffixes { get; } = Array.AsReadOnly(new[] { "", ".bak", ".meta.json", ".meta.json.bak" });
+
+    public static bool IsNoteFile(string name) =>
+        NoteFileSuffixes.Any(suffix => name.EndsWith(".rtf" + suffix, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// A fresh name beside the target, so a later move stays on one volume.
+    /// </summary>
+    public static string TemporaryPath(string target) => target + "." + Guid.NewGuid().ToString("N") + ".tmp";
+
+    public static bool SameContents(string first, string second)
+    {
+        if (new FileInfo(first).Length != new FileInfo(second).Length) return false;
+        return File.ReadAllBytes(first).AsSpan().SequenceEqual(File.ReadAllBytes(second));
+    }
+
+    /// <summary>
+    /// The recorded creation time, else the local time that NoteRepository.NewPath wrote into the
+    /// file name.
+    /// </summary>
+    public static DateTime? NoteCreatedAtUtc(string path, NoteMetadata metadata = null) =>
+        (metadata ?? Metadata(path)).CreatedAtUtc ?? NoteCreationTimeFromName(Path.GetFileName(path));
+
+    public static DateTime? NoteCreationTimeFromName(string name) =>
+        name != null && name.Length > 17 && name[17] == '-' && DateTime.TryParseExact(name.Substring(0, 17), "yyyyMMddHHmmssfff",
+            System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out var created)
+            ? created.ToUniversalTime() : null;
 
     public static NoteMetadata Metadata(string notePath)
     {
@@ -153,4 +184,10 @@ internal sealed class NoteMetadata
     public bool? Pinned { get; set; }
     [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
     public string? CreatedOnMachine { get; set; }
+    [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+    public string? SyncId { get; set; }
+    [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+    public DateTime? CreatedAtUtc { get; set; }
+    [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+    public string? LocalHistoryKey { get; set; }
 }

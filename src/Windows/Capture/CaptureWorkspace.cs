@@ -278,7 +278,7 @@ internal sealed class CaptureWorkspace : IDisposable
                 {
                     // During Dispose the window closes even if the flush failed.
                     if (!disposing)
-                        args.Cancel = !DesktopDialog.Confirm(viewer, "贴图未保存", "贴图历史未能保存。仍要关闭这张贴图吗？", "仍要关闭", danger: true);
+                        args.Cancel = !DesktopDialog.Confirm(viewer, "贴图未保存", "贴图历史未能保存。仍要关闭这张贴图吗？", "仍要关闭", destructive: true);
                 }
             };
         }
@@ -709,7 +709,7 @@ internal sealed class CaptureWorkspace : IDisposable
     private sealed class CaptureTextWaitCard : FeatureWindow
     {
         internal CaptureTextWaitCard(Window owner, string title, string message)
-            : base(title, width: 238, height: 102, horizontalOffset: 8, verticalOffset: 31)
+            : base(title, width: 238, height: 102, radius: 8, titleHeight: 31)
         {
             Owner = owner;
             ShowInTaskbar = false;

@@ -68,7 +68,7 @@ namespace VelleTix.Windows.Notes
 		static readonly Dictionary<int, (Brush Body, Brush SelectedBody, Brush Text, Brush Icon)> CardPalettes =
 			NoteTheme.All.ToDictionary(theme => theme.Id, theme => (NoteThemeBrushes.Body(theme), NoteThemeBrushes.SelectedBody(theme), NoteThemeBrushes.Text(theme), NoteThemeBrushes.Icon(theme)));
 		
-		internal static (Brush Body, Brush SelectedBody, Brush Text, Brush Icon) CardColors(NoteTheme theme) => CardPalettes[theme.Id];
+		internal static (Brush Fill, Brush SelectedFill, Brush Ink, Brush Muted) CardColors(NoteTheme theme) => CardPalettes[theme.Id];
 
 		/// <summary>
 		/// Stretch.Uniform scales the path data to fit the size, so the 4-to-20 icon coordinates

@@ -89,7 +89,7 @@ namespace VelleTix.Windows.Notes
                     // Setting these keys on the tooltip gives it this note's theme colours rather
                     // than the window's.
                     tip.Resources["CardTheme.Surface"] = NoteThemeBrushes.Surface(Theme);
-                    tip.Resources["CardTheme.Line"] = colors.Line;
+                    tip.Resources["CardTheme.Line"] = colors.Border;
                     tip.Resources["CardTheme.Icon"] = colors.Icon;
                     tip.Resources["CardTheme.Ink"] = colors.Ink;
                     return tip;
@@ -190,14 +190,14 @@ namespace VelleTix.Windows.Notes
             // selected fill. When the mouse is over the list, only the hovered card is
             // highlighted.
             MultiDataTrigger inactiveSelection = new MultiDataTrigger();
-            inactiveSelection.Conditions.Add(new Condition(
+            inactiveSelection.Conditions.Add(new System.Windows.Condition(
                 new Binding("IsSelected")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor,
                         typeof(ListBoxItem), 1)
                 },
                 true));
-            inactiveSelection.Conditions.Add(new Condition(
+            inactiveSelection.Conditions.Add(new System.Windows.Condition(
                 new Binding("IsMouseOver")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor,

@@ -142,7 +142,7 @@ namespace VelleTix.Windows.Notes {
                 ? NoteThemeBrushes.Chrome(theme) : NoteThemeBrushes.SelectedBody(theme);
             var colors = NoteThemeBrushes.CardColors(theme);
             Resources[RowInk] = colors.Ink;
-            Resources[RuleInk] = colors.Rule;
+            Resources[RuleInk] = colors.Border;
             selectedSwatch = swatches[theme.Id];
             foreach (Button swatch in swatches.Values) {
                 bool current = swatch == selectedSwatch;
@@ -154,9 +154,9 @@ namespace VelleTix.Windows.Notes {
                 ToolTip tip = (ToolTip)swatch.ToolTip;
                 tip.Background = Background;
                 tip.Foreground = colors.Ink;
-                tip.BorderBrush = colors.Rule;
+                tip.BorderBrush = colors.Border;
             }
-            foreach (Path icon in icons) icon.Stroke = colors.IconAccent;
+            foreach (Path icon in icons) icon.Stroke = colors.Accent;
         }
 
         static Geometry CreateGear() {

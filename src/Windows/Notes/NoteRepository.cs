@@ -87,7 +87,7 @@ sealed class NoteRepository
                 return loaded;
             }
             catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException
-                    || exception is ArgumentException)
+                    || exception is ArgumentException || exception is InvalidDataException)
             {
                 // A damaged primary must never escape the load routine: the adjacent backup is then
                 // the authoritative copy.
@@ -108,6 +108,27 @@ sealed class NoteRepository
     internal string NewPath() => Path.Combine(DirectoryPath,
         $"{DateTime.Now:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}.rtf");
 
+    internal string NewPath(DateTime createdAtUtc) => Path.Combine(DirectoryPath,
+        $"{createdAtUtc.ToLocalTime():yyyyMMddHHmmssfff}-{Guid.NewGuid():N}.rtf");
+
+    /// <summary>
+    /// The note's text with image markers, read without building the full document.
+    /// </summary>
+    internal string ReadPreview(string path)
+    {
+        using FileStream stream = File.OpenRead(path);
+        return NoteDocumentRtf.ReadPreviewText(stream);
+    }
+
+    internal NoteLocalVersion[] ReadLocalVersions(string filename, string before) =>
+        NoteLocalHistory.Read(Resolve(filename), before);
+
+    internal FlowDocument PreviewLocalVersion(string filename, string key)
+    {
+        using FileStream stream = File.OpenRead(NoteLocalHistory.Resolve(Resolve(filename), key));
+        return NoteDocumentRtf.Read(stream);
+    }
+
     internal void Save(string path, FlowDocument document, string plainText, NoteMetadata metadata)
     {
         CloudStore.ClaimForLocalSave(path);
@@ -120,6 +141,10 @@ sealed class NoteRepository
             NoteDocumentRtf.Write(document, stream);
         });
         SaveMetadata(path, metadata);
+        // The previous generation (.bak) becomes a local history version; a failure there does
+        // not undo the save.
+        try { NoteLocalHistory.CaptureAfterSave(path); }
+        catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException) { Program.LogError(exception); }
         NoteIndex.UpdateFromText(path, plainText);
         CloudSync.Current?.Saved(path);
         Storage.NotifyNotesChanged();
@@ -127,9 +152,15 @@ sealed class NoteRepository
 
     internal void SaveMetadata(string path, NoteMetadata metadata)
     {
-        // Keeps the machine recorded in existing metadata when the caller passed none.
-        if (metadata.CreatedOnMachine == null && File.Exists(path + ".meta.json"))
-            metadata.CreatedOnMachine = Storage.Metadata(path).CreatedOnMachine;
+        // Keeps what existing metadata records when the caller passed none.
+        if (File.Exists(path + ".meta.json"))
+        {
+            NoteMetadata existing = Storage.Metadata(path);
+            metadata.CreatedOnMachine ??= existing.CreatedOnMachine;
+            metadata.SyncId ??= existing.SyncId;
+            metadata.CreatedAtUtc ??= existing.CreatedAtUtc;
+            metadata.LocalHistoryKey ??= existing.LocalHistoryKey;
+        }
         Storage.WriteText(path + ".meta.json", JsonConvert.SerializeObject(metadata));
     }
 

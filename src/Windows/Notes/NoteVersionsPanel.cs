@@ -364,7 +364,7 @@ namespace VelleTix.Windows.Notes {
         private void ApplyPreviewTheme(NoteTheme theme) {
             previewSurface.Background = NoteThemeBrushes.Surface(theme);
             var colors = NoteThemeBrushes.CardColors(theme);
-            previewSurface.BorderBrush = colors.Line;
+            previewSurface.BorderBrush = colors.Border;
             previewCaption.Foreground = colors.Icon;
             ((System.Windows.Shapes.Path)copy.Content).Stroke = colors.Icon;
             preview.Foreground = colors.Ink;

@@ -80,10 +80,10 @@ namespace VelleTix.Windows.Presentation
         /// GetBrightness is HSL lightness in 0..1, so anything below the midpoint counts as dark.
         /// </summary>
         internal static bool IsDark(NoteTheme theme) => Palette(theme).BaseColor.GetBrightness() < 0.5f;
-        internal static (Brush Top, Brush Bottom) LogoColors(NoteTheme theme) => Palette(theme).LogoColors;
-        internal static (System.Drawing.Color Body, Brush Text, Brush Icon, Brush Accent, Brush Divider) CardColors(NoteTheme theme) => Palette(theme).CardColors;
+        internal static (Brush Wool, Brush Outline) LogoColors(NoteTheme theme) => Palette(theme).LogoColors;
+        internal static (System.Drawing.Color Paper, Brush Ink, Brush Icon, Brush Accent, Brush Border) CardColors(NoteTheme theme) => Palette(theme).CardColors;
         internal static (Brush Top, Brush Bottom, Brush TopRule, Brush BottomRule) NoteBars(NoteTheme theme) => Palette(theme).NoteBars;
-        internal static (Brush Enabled, Brush Pressed, Brush Active, Brush Disabled) ToolStates(NoteTheme theme) => Palette(theme).ToolStates;
+        internal static (Brush Hover, Brush Pressed, Brush Focus, Brush Disabled) ToolStates(NoteTheme theme) => Palette(theme).ToolStates;
 
         private static ThemePalette Classic(NoteTheme theme)
         {

@@ -1,3 +1,7 @@
+using System;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using System.Threading;
 using System.Windows.Threading;
 using VelleTix.utils;
 

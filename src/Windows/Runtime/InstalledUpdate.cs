@@ -16,7 +16,7 @@ namespace VelleTix.Windows.Runtime
         private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\VelleTix";
         private const string WorkerArgument = "--apply-installed-update";
         private const string TrialArgument = "--confirm-installed-update";
-        private const string ExecutableName = "VelleTix.exe";
+        internal const string ExecutableName = "VelleTix.exe";
         private static readonly string[] WorkerFiles = new[] { "VelleTix.exe", "VelleTix.exe.config", "LiteNetLib.dll", "Newtonsoft.Json.dll" };
         private static TimeSpan HandshakeTimeout { get { return TimeSpan.FromSeconds(6); } }
 

@@ -401,7 +401,7 @@ internal sealed class AccountPanel : ContentControl
                 password = credential,
                 deviceName = Environment.MachineName,
                 deviceId
-            }, cancellationToken: request.Token);
+            }, cancel: request.Token);
             // A sign-out, account change or window close during the request cancels the linked
             // token. The response is then ignored and the typed password is left in place.
             if (request.IsCancellationRequested) return;

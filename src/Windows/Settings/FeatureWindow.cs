@@ -176,15 +176,15 @@ namespace VelleTix.Windows.Settings
             return link;
         }
 
-        internal static TextBlock Text(string value, Brush brush = null)
+        internal static TextBlock Text(string value = null, Brush foreground = null)
         {
             TextBlock text = new TextBlock
             {
                 Text = value,
-                Foreground = brush ?? Ink,
+                Foreground = foreground ?? Ink,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            string resource = InkResource(brush);
+            string resource = InkResource(foreground);
             if (resource != null) text.SetResourceReference(TextBlock.ForegroundProperty, resource);
             return text;
         }

@@ -90,7 +90,7 @@ namespace VelleTix.Windows.Todos
             more.HorizontalAlignment = HorizontalAlignment.Right;
             // The menu belongs to the ⋯ button. Clicking the button and pressing keys both open it
             // through IsOpen.
-            ContextMenu menu = CardActionMenu.Create(more, "待办操作", theme: true);
+            ContextMenu menu = CardActionMenu.Create(more, "待办操作", anchorBelow: true);
             menu.Items.Add(CardActionMenu.Item("编辑待办", FeatureWindow.VectorIcon(Pencil, FeatureWindow.Muted, 14), edit));
             // This entry appears only when a callback is supplied and the item has a non-blank
             // source note.
@@ -232,7 +232,7 @@ namespace VelleTix.Windows.Todos
 
                 // For repeating items, DoneAt records the last completion. MinValue counts as
                 // never completed.
-                if (item.Repeat != TodoRepeat.None && item.DoneAt != null && item.DoneAt != DateTime.MinValue)
+                if (item.Repeat != RepeatRule.None && item.DoneAt != null && item.DoneAt != DateTime.MinValue)
                 {
                     rows.Add(("上次完成", item.DoneAt));
                 }
@@ -255,7 +255,7 @@ namespace VelleTix.Windows.Todos
         // 优先级/重复是"元信息"：图标无文字、tip 解释
         private static void AddPriorityAndRepeat(Panel trailing, TodoItem item)
         {
-            if (item.Priority != TodoPriority.None)
+            if (item.Priority != TodoPriority.Normal)
             {
                 var flagView = FeatureWindow.VectorIcon(
                     TodoAppearance.PriorityGlyph(item.Priority),
@@ -275,7 +275,7 @@ namespace VelleTix.Windows.Todos
                 trailing.Children.Add(badge);
             }
 
-            if (item.Repeat != TodoRepeat.None)
+            if (item.Repeat != RepeatRule.None)
             {
                 var loop = new Border
                 {

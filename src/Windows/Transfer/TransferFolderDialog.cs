@@ -156,5 +156,12 @@ namespace VelleTix.Windows.Transfer
             [PreserveSig] int GetParent(out IShellItem parent);
             [PreserveSig] int GetDisplayName(uint format, out IntPtr name);
         }
+
+        /// <summary>
+        /// The shell's common item dialog (CLSID_FileOpenDialog).
+        /// </summary>
+        [ComImport]
+        [Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7")]
+        private class FileOpenDialog { }
     }
 }

@@ -94,10 +94,10 @@ namespace VelleTix.Windows.Transfer
                     try
                     {
                         var c = await pickup.RegisterAsync(offerId, token);
-                        Code = c.code; SetStatus("请把取件码发给接收方。");
+                        Code = c.Code; SetStatus("请把取件码发给接收方。");
                         // The code is cleared once the receiver has claimed it, because it cannot
                         // be used again.
-                        string key = await pickup.WaitForReceiverAsync(offerId, c.duration, token); Code = null;
+                        string key = await pickup.WaitForReceiverAsync(offerId, c.ExpiresIn, token); Code = null;
                         SetStatus("正在连接接收方…");
                         using (IFileTransferConnection wire = await FileTransferP2p.ConnectAsync(key, token))
                         using (IFileTransferConnection connection = await EncryptedFileTransfer.OpenAsync(
