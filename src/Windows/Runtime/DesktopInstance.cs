@@ -302,7 +302,7 @@ namespace VelleTix.Windows.Runtime
 			if (ownerProcessId == 0) return false;
 			try
 			{
-				var currentPath = typeof(DesktopInstance).Assembly.Location;
+				var currentPath = Environment.ProcessPath;
 				using (var process = Process.GetProcessById(ownerProcessId))
 				{
 					var ownerVersion = NotesProcess.GetVersion(process, NotesProcess.CurrentAssembly,

@@ -160,7 +160,7 @@ namespace VelleTix.Windows.Runtime
                     var enabled = bool.Parse(Value("checkBox1"));
                     var entries = StartupEntries(
                         VelleTix.utils.Storage.Root,
-                        typeof(DesktopSettings).Assembly.Location,
+                        Environment.ProcessPath,
                         enabled);
                     using var run = Registry.CurrentUser.CreateSubKey(StartupKey);
                     foreach (var entry in entries)
@@ -291,7 +291,7 @@ namespace VelleTix.Windows.Runtime
                 out var value) && value;
             if (!enabled) return;
             var packagedStartup = manualLaunch
-                && NotesProcess.IsPackagedExecutable(assembly.Location);
+                && NotesProcess.IsPackagedExecutable(Environment.ProcessPath);
             try
             {
                 // A manual launch of an executable accepted by IsPackagedExecutable may create the
@@ -307,13 +307,13 @@ namespace VelleTix.Windows.Runtime
                     return;
                 var currentCommand = (string)currentValue;
                 var command = UpdatedStartupCommand(
-                    currentCommand, assembly.Location, manualLaunch);
+                    currentCommand, Environment.ProcessPath, manualLaunch);
                 if (command != null)
                     SetStartupEntry(run, assemblyName, command, RegistryValueKind.String);
                 // The old entry is removed only once the current entry holds exactly the wanted
                 // command.
                 if (packagedStartup && string.Equals(command ?? currentCommand,
-                    StartupCommand(assembly.Location), StringComparison.OrdinalIgnoreCase))
+                    StartupCommand(Environment.ProcessPath), StringComparison.OrdinalIgnoreCase))
                     run.DeleteValue(LegacyStartupName, false);
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException

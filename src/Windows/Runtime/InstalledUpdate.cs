@@ -30,7 +30,7 @@ namespace VelleTix.Windows.Runtime
                 {
                     String executable = GetInstalledExecutable();
                     // True only when running from the registered install location.
-                    return executable != null && SamePath(executable, typeof(InstalledUpdate).Assembly.Location);
+                    return executable != null && SamePath(executable, Environment.ProcessPath);
                 }
                 catch (Exception error) when (IsFileError(error)) { return false; }
             }
@@ -82,7 +82,7 @@ namespace VelleTix.Windows.Runtime
         internal static Boolean Start(String stagingDirectory)
         {
             String installed = GetInstalledExecutable();
-            if (installed == null || !SamePath(installed, typeof(InstalledUpdate).Assembly.Location)) return false;
+            if (installed == null || !SamePath(installed, Environment.ProcessPath)) return false;
             ValidateStagingDirectory(stagingDirectory);
             ValidatePayload(Path.Combine(stagingDirectory, "payload"), installed);
             String workerDirectory = Path.Combine(stagingDirectory, "worker");
@@ -115,7 +115,7 @@ namespace VelleTix.Windows.Runtime
             exitCode = 1;
             if (args.Length != 3 || !Int32.TryParse(args[1], NumberStyles.None, CultureInfo.InvariantCulture, out Int32 parentId)
                 || !Int64.TryParse(args[2], NumberStyles.None, CultureInfo.InvariantCulture, out Int64 parentStarted)) return true;
-            String executable = typeof(InstalledUpdate).Assembly.Location;
+            String executable = Environment.ProcessPath;
             String staging = Path.GetDirectoryName(Path.GetDirectoryName(executable));
             String installed = null;
             String destination = null;

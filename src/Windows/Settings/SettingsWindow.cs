@@ -1242,20 +1242,20 @@ namespace VelleTix.Windows.Settings {
             // throws ExternalException when another process holds the clipboard, and that becomes
             // a retry message.
             Button copyQQGroup = AboutAction("复制", "AboutCopyGroup", "M8,8 H20 V20 H8 Z M16,5 V4 H4 V16 H5", () => {
-                try { Clipboard.SetText("123456789"); qqConfirmation.Text = "已复制群号"; }
+                try { Clipboard.SetText(CommunityGroup.Number); qqConfirmation.Text = "已复制群号"; }
                 catch (ExternalException) { qqConfirmation.Text = "剪贴板正忙，请稍后重试。"; }
                 qqConfirmation.Visibility = Visibility.Visible;
             });
             AutomationProperties.SetName(copyQQGroup, "复制群号");
             ContextMenu qqMenu = CardActionMenu.Create(qqNumber, "QQ群操作", false);
             qqMenu.Items.Add(CardActionMenu.Item("复制群号", VectorIcon("M8,8 H20 V20 H8 Z M16,5 V4 H4 V16 H5", Muted, 14),
-                () => { try { Clipboard.SetText("123456789"); qqConfirmation.Text = "已复制群号"; }
+                () => { try { Clipboard.SetText(CommunityGroup.Number); qqConfirmation.Text = "已复制群号"; }
                     catch (ExternalException) { qqConfirmation.Text = "剪贴板正忙，请稍后重试。"; }
                     qqConfirmation.Visibility = Visibility.Visible; }, null));
             qqNumber.ContextMenu = qqMenu;
             qqNumber.PreviewKeyDown += (_, keyArgs) => { if (keyArgs.Key != Key.C || Keyboard.Modifiers != ModifierKeys.Control) return;
                 keyArgs.Handled = true;
-                try { Clipboard.SetText("123456789"); qqConfirmation.Text = "已复制群号"; }
+                try { Clipboard.SetText(CommunityGroup.Number); qqConfirmation.Text = "已复制群号"; }
                 catch (ExternalException) { qqConfirmation.Text = "剪贴板正忙，请稍后重试。"; }
                 qqConfirmation.Visibility = Visibility.Visible; };
             TextBlock credit = Text("小羊便签 · 倾听与共创，感谢朋友们的每一份建议", Muted);

@@ -1,0 +1,3 @@
+namespace System.Windows.Forms;
+
+public enum Keys { None = 0, N = 78 }
