@@ -12,13 +12,6 @@ public class TransferProtocolTests
 {
     private static readonly CancellationToken None = CancellationToken.None;
 
-    private static string NewFolder()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "velletix-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
     /// <summary>
     /// The sender's half of a single-item transfer, written out frame by frame.
     /// </summary>
@@ -45,7 +38,7 @@ public class TransferProtocolTests
     {
         var (sender, receiver) = MemoryConnection.Pair();
         var data = RandomNumberGenerator.GetBytes(100_000);
-        string folder = NewFolder();
+        string folder = TestData.NewFolder();
         Task<bool> sent = OfferAsync(sender, "photo.png", data);
         IncomingTransfer offer = await FileTransferProtocol.ReadOfferAsync(receiver, None);
         Assert.Equal(("PC-1", "photo.png", 100_000L), (offer.Sender, offer.Name, offer.Length));

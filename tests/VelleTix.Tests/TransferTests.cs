@@ -17,19 +17,12 @@ public class TransferTests
 {
     private static readonly TimeSpan Limit = TimeSpan.FromSeconds(60);
 
-    private static string NewFolder()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "velletix-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
     /// <summary>
     /// A folder holding a subfolder with two files of 1.5 MiB and 10 bytes.
     /// </summary>
     private static string SampleFolder()
     {
-        string root = Path.Combine(NewFolder(), "相册");
+        string root = Path.Combine(TestData.NewFolder(), "相册");
         Directory.CreateDirectory(Path.Combine(root, "inner"));
         var data = new byte[1536 * 1024];
         new Random(7).NextBytes(data);
@@ -40,7 +33,7 @@ public class TransferTests
 
     private static async Task SendAndCompare(IFileTransferConnection sender, IFileTransferConnection receiver, CancellationToken token)
     {
-        string source = SampleFolder(), destination = NewFolder();
+        string source = SampleFolder(), destination = TestData.NewFolder();
         var bundle = FileTransferBundle.Create(new[] { source }, token);
         Task<bool> send = FileTransferBundle.SendAsync(sender, bundle, null, token);
         FileTransferBundle offer = await FileTransferBundle.ReadOfferAsync(receiver, token);

@@ -8,11 +8,12 @@ using VelleTix.utils;
 namespace VelleTix.Windows.Runtime;
 
 /// <summary>
-/// The files an in-place upgrade installs, downloaded from the website's updates/{version}/.
+/// The files an in-place upgrade installs (the program's own files, which the update worker also
+/// runs from), downloaded from the website's updates/{version}/.
 /// </summary>
 internal static class InstalledUpdatePackage
 {
-    internal static string[] Files { get; } = { InstalledUpdate.ExecutableName };
+    internal static string[] Files => InstalledUpdate.WorkerFiles;
 
     internal static bool UsesOfficialFeed => DesktopEndpoints.WebsiteRoot != null;
 

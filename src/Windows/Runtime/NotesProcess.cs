@@ -28,20 +28,20 @@ internal static class NotesProcess
         string.Equals(Path.GetFileName(path), InstalledUpdate.ExecutableName, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// The version of the given assembly that the executable starts (its .dll beside it, else the
-    /// executable's own version resource), or null when it starts another program.
+    /// The version of the given assembly that the executable starts (the executable itself when it
+    /// is an assembly, else the .dll beside it), or null when it starts another program.
     /// </summary>
     internal static Version GetExecutableVersion(string path, string assemblyName)
     {
-        string library = Path.ChangeExtension(path, ".dll");
-        if (File.Exists(library))
+        foreach (string candidate in new[] { path, Path.ChangeExtension(path, ".dll") })
         {
-            AssemblyName name = AssemblyName.GetAssemblyName(library);
+            if (!File.Exists(candidate)) continue;
+            AssemblyName name;
+            try { name = AssemblyName.GetAssemblyName(candidate); }
+            catch (BadImageFormatException) { continue; }
             return string.Equals(name.Name, assemblyName, StringComparison.OrdinalIgnoreCase) ? name.Version : null;
         }
-        FileVersionInfo info = FileVersionInfo.GetVersionInfo(path);
-        return string.Equals(Path.GetFileNameWithoutExtension(info.OriginalFilename), assemblyName, StringComparison.OrdinalIgnoreCase) &&
-            Version.TryParse(info.FileVersion, out Version version) ? version : null;
+        return null;
     }
 
     internal static Version GetVersion(Process process, string assemblyName, out string path)
