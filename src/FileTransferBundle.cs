@@ -351,7 +351,7 @@ namespace VelleTix
             }
         }
 
-        private static async Task ReceiveFileAsync(IFileTransferConnection connection, FileStream output, long length,
+        internal static async Task ReceiveFileAsync(IFileTransferConnection connection, FileStream output, long length,
             long previous, IProgress<long> progress, CancellationToken token)
         {
             using (var hash = SHA256.Create())

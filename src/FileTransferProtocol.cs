@@ -10,15 +10,14 @@ namespace VelleTix
 {
     /// <summary>
     /// The single-item counterpart of FileTransferBundle, with the same framing: an 8-byte header
-    /// (magic and body length), the offer body, a decision byte from the receiver, then 32 KiB
-    /// chunks confirmed after each 1 MiB and at the end, the SHA-256 digest, and a final {1} once
-    /// the file is saved.
+    /// (magic and body length), the offer body, a decision byte from the receiver, then the file
+    /// as FileTransferBundle sends one (32 KiB chunks confirmed after each 1 MiB and at the end,
+    /// then the SHA-256 digest), and a final {1} once the file is saved.
     /// </summary>
     internal static class FileTransferProtocol
     {
         private const int MaxOfferBytes = 4096;
         private const int ChunkBytes = 32 * 1024;
-        private const int BatchBytes = 1024 * 1024;
         private static readonly byte[] HeaderMagic = { (byte)'K', (byte)'N', (byte)'F', 1 };
         private static readonly byte[] Accept = { 1 };
         private static readonly byte[] Refuse = { 0 };
@@ -96,32 +95,10 @@ namespace VelleTix
             try
             {
                 using (var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None, ChunkBytes, true))
-                using (var hash = SHA256.Create())
                 {
                     await connection.WriteAsync(Accept, token).ConfigureAwait(false);
                     progress?.Report(0);
-                    long received = 0;
-                    int batch = 0;
-                    while (received < offer.Length)
-                    {
-                        byte[] chunk = await ReadAsync(connection, token, 45).ConfigureAwait(false);
-                        if (chunk.Length != Math.Min(ChunkBytes, offer.Length - received))
-                            throw new InvalidDataException("收到的文件块大小无效。");
-                        await output.WriteAsync(chunk, 0, chunk.Length, token).ConfigureAwait(false);
-                        hash.TransformBlock(chunk, 0, chunk.Length, chunk, 0);
-                        received += chunk.Length;
-                        batch += chunk.Length;
-                        if (batch == BatchBytes || received == offer.Length)
-                        {
-                            await connection.WriteAsync(Accept, token).ConfigureAwait(false);
-                            progress?.Report(received);
-                            batch = 0;
-                        }
-                    }
-                    hash.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
-                    byte[] expected = await ReadAsync(connection, token, 45).ConfigureAwait(false);
-                    if (!FixedEquals(hash.Hash, expected)) throw new InvalidDataException("文件校验失败，请重新发送。");
-                    await output.FlushAsync(token).ConfigureAwait(false);
+                    await FileTransferBundle.ReceiveFileAsync(connection, output, offer.Length, 0, progress, token).ConfigureAwait(false);
                 }
                 token.ThrowIfCancellationRequested();
                 try { File.Move(partial, path, false); }
