@@ -327,8 +327,13 @@ internal static class TodoStore
         if (items != null) return;
         owner = CloudSync.Current?.Session?.UserId;
         string directory = DirectoryPath;
-        items = Storage.ReadJson(Path.Combine(directory, TodosFile), () => new List<TodoItem>());
-        reminded = Storage.ReadJson(Path.Combine(directory, RemindersFile), () => new Dictionary<int, DateTime>());
+        // Damaged data surfaces as the IOException the todo window reports in its list.
+        try
+        {
+            reminded = Storage.ReadJson(Path.Combine(directory, RemindersFile), () => new Dictionary<int, DateTime>());
+            items = Storage.ReadJson(Path.Combine(directory, TodosFile), () => new List<TodoItem>());
+        }
+        catch (InvalidDataException error) { throw new IOException(error.Message, error); }
     }
 
     /// <summary>
