@@ -77,9 +77,13 @@ internal sealed class CaptureSelection : IDisposable
         surface.Background = new ImageBrush(snapshot.Image) { Stretch = Stretch.Fill };
         UpdateShade();
         CaptureScreen.Position(window, snapshot.Bounds);
-        // The canvas works in physical pixels whatever the DPI of the monitor the window is on.
+        // The canvas works in physical pixels whatever the DPI of the monitor the window is on;
+        // the window's own size is set to match, as PinnedImageWindow does, and placed again.
         Matrix device = PresentationSource.FromVisual(window)?.CompositionTarget?.TransformToDevice ?? Matrix.Identity;
         surface.LayoutTransform = new ScaleTransform(1 / device.M11, 1 / device.M22);
+        window.Width = snapshot.Bounds.Width / device.M11;
+        window.Height = snapshot.Bounds.Height / device.M22;
+        CaptureScreen.Position(window, snapshot.Bounds);
         window.Show();
         window.Activate();
         window.Focus();
