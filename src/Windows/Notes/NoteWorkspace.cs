@@ -47,7 +47,9 @@ internal sealed class NoteWorkspace
         NoteWindow open = windows.FirstOrDefault(window => string.Equals(window.FilePath, path, StringComparison.OrdinalIgnoreCase));
         if (open != null) { open.Reveal(); return; }
         var window = new NoteWindow();
-        window.Connect(this, path, null);
+        // A note that can't be read leaves no hidden window behind.
+        try { window.Connect(this, path, null); }
+        catch { window.Close(); throw; }
         Show(window);
         Remember();
     }
