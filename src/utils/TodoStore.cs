@@ -73,7 +73,7 @@ internal static class TodoStore
             Load();
             item = new TodoItem
             {
-                Id = items.Count == 0 ? 1 : items.Max(existing => existing.Id) + 1, Owner = owner, Text = text,
+                Id = NextId(), Owner = owner, Text = text,
                 Created = DateTime.Now, Due = due, Repeat = repeat, Priority = priority, Notes = notes, Pinned = pinned,
                 FromNote = fromNote, FromNoteTitle = fromNoteTitle, CloudId = Guid.NewGuid().ToString(),
             };
@@ -292,7 +292,7 @@ internal static class TodoStore
                 }
                 if (item == null)
                 {
-                    item = new TodoItem { Id = items.Count == 0 ? 1 : items.Max(existing => existing.Id) + 1, Owner = userId, CloudId = entry.Id };
+                    item = new TodoItem { Id = NextId(), Owner = userId, CloudId = entry.Id };
                     items.Add(item);
                 }
                 item.Text = entry.Text; item.Created = entry.CreatedAt.Value.ToLocalTime(); item.Due = entry.DueAt?.ToLocalTime();
@@ -305,6 +305,8 @@ internal static class TodoStore
         }
         Changed?.Invoke();
     }
+
+    private static int NextId() => items.Count == 0 ? 1 : items.Max(existing => existing.Id) + 1;
 
     private static bool Pending(TodoItem item, bool includeDetails) => item.CloudPending || includeDetails && item.CloudDetailsPending;
 
