@@ -1085,7 +1085,7 @@ namespace VelleTix.utils
         private async Task<string> PushTodosOrRetry(int version,CancellationToken cancel)
         {
             try{var status=await PushTodos(version,cancel);retryTodos=false;return status;}
-            catch(IOException error)when(!(error is InvalidDataException)){retryTodos=true;return error.Message;}
+            catch(IOException error){retryTodos=true;return error.Message;}
         }
         /// <summary>
         /// Limits: text must be non-blank, contain no NUL and be at most 262144 UTF-8 bytes; notes

@@ -249,17 +249,20 @@ internal static class TodoStore
     /// </summary>
     internal static void AcknowledgeCloudChanges(string userId, IEnumerable<TodoItem> sent, bool detailsIncluded)
     {
+        bool changed = false;
         lock (gate)
         {
             Load();
             foreach (var snapshot in sent)
             {
                 var item = items.FirstOrDefault(existing => existing.Owner == userId && existing.CloudId == snapshot.CloudId);
-                if (item == null || item.ChangeVersion != snapshot.ChangeVersion) continue;
+                if (item == null || item.ChangeVersion != snapshot.ChangeVersion || !Pending(item, detailsIncluded)) continue;
                 item.CloudPending = false;
                 if (detailsIncluded) item.CloudDetailsPending = false;
                 if (item.DeletedAt != null) items.Remove(item);
+                changed = true;
             }
+            if (!changed) return;
             Commit();
         }
         Changed?.Invoke();
@@ -272,6 +275,7 @@ internal static class TodoStore
     /// </summary>
     internal static void MergeDownloaded(string userId, IEnumerable<TodoCloudEntry> entries)
     {
+        bool changed = false;
         lock (gate)
         {
             Load();
@@ -281,10 +285,12 @@ internal static class TodoStore
                     string.Equals(existing.CloudId, entry.Id, StringComparison.OrdinalIgnoreCase));
                 if (item != null && Pending(item, true))
                 {
+                    changed |= entry.Revision > item.CloudRevision;
                     item.CloudRevision = Math.Max(item.CloudRevision, entry.Revision);
                     continue;
                 }
                 if (item != null && entry.Revision <= item.CloudRevision) continue;
+                changed |= item != null || !entry.DeletedAt.HasValue;
                 if (entry.DeletedAt.HasValue)
                 {
                     if (item != null) { items.Remove(item); reminded.Remove(item.Id); }
@@ -301,6 +307,7 @@ internal static class TodoStore
                 if (entry.Notes != null) item.Notes = entry.Notes;
                 if (entry.Pinned.HasValue) item.Pinned = entry.Pinned.Value;
             }
+            if (!changed) return;
             Commit();
         }
         Changed?.Invoke();

@@ -101,6 +101,20 @@ public class TodoTests
         TodoItem pending = TodoStore.PrepareCloudChanges(user, false).Single();
         TodoStore.AcknowledgeCloudChanges(user, new[] { pending }, false);
         Assert.False(TodoStore.HasPendingCloudChanges(user, false));
+
+        // The next pass downloads and acknowledges nothing new: nothing is written or announced.
+        int announced = 0;
+        Action count = () => announced++;
+        File.Delete(Path.Combine(folder, "todos.json"));
+        TodoStore.Changed += count;
+        try
+        {
+            TodoStore.MergeDownloaded(user, new[] { Entry(kept, "theirs", 2), Entry(updated, "new", 2),
+                new TodoCloudEntry { Id = removed, Revision = 2, DeletedAt = DateTime.UtcNow } });
+            TodoStore.AcknowledgeCloudChanges(user, new[] { pending }, false);
+        }
+        finally { TodoStore.Changed -= count; }
+        Assert.Equal((0, false), (announced, File.Exists(Path.Combine(folder, "todos.json"))));
     }
 
     [Fact]
