@@ -51,6 +51,20 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void TheInstalledExecutableHasTheVersionOfTheProgramBesideIt()
+    {
+        string installed = TestData.NewFolder(), legacy = TestData.NewFolder();
+        string program = typeof(NotesProcess).Assembly.Location;
+        File.Copy(program, Path.Combine(installed, Path.GetFileName(program)));
+        File.WriteAllBytes(Path.Combine(installed, InstalledUpdate.ExecutableName), new byte[] { 0x4D, 0x5A, 0, 0 });
+        File.Copy(typeof(Newtonsoft.Json.JsonConvert).Assembly.Location, Path.Combine(legacy, InstalledUpdate.ExecutableName));
+        File.Copy(program, Path.Combine(legacy, Path.GetFileName(program)));
+        Assert.Equal(new Version(1, 4, 26, 0),
+            NotesProcess.GetExecutableVersion(Path.Combine(installed, InstalledUpdate.ExecutableName), NotesProcess.CurrentAssembly));
+        Assert.Null(NotesProcess.GetExecutableVersion(Path.Combine(legacy, InstalledUpdate.ExecutableName), NotesProcess.CurrentAssembly));
+    }
+
+    [Fact]
     public void ADamagedConfigIsRestoredFromItsBackup()
     {
         string config = Path.Combine(TestData.Root, "config.txt");

@@ -17,7 +17,7 @@ namespace VelleTix.Windows.Runtime
         private const string WorkerArgument = "--apply-installed-update";
         private const string TrialArgument = "--confirm-installed-update";
         internal const string ExecutableName = "VelleTix.exe";
-        internal static readonly string[] WorkerFiles = new[] { "VelleTix.exe", "VelleTix.exe.config", "LiteNetLib.dll", "Newtonsoft.Json.dll" };
+        internal static readonly string[] WorkerFiles = new[] { "VelleTix.exe", "VelleTix.WpfPreview.dll", "VelleTix.WpfPreview.runtimeconfig.json", "VelleTix.WpfPreview.deps.json", "LiteNetLib.dll", "Newtonsoft.Json.dll" };
         private static TimeSpan HandshakeTimeout { get { return TimeSpan.FromSeconds(6); } }
 
         private static String LocalAppData { get { return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData); } }

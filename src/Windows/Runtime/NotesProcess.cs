@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using VelleTix.utils;
 
 namespace VelleTix.Windows.Runtime;
@@ -29,11 +30,12 @@ internal static class NotesProcess
 
     /// <summary>
     /// The version of the given assembly that the executable starts (the executable itself when it
-    /// is an assembly, else the .dll beside it), or null when it starts another program.
+    /// is an assembly, else the assemblyName.dll beside it), or null when it starts another program.
     /// </summary>
     internal static Version GetExecutableVersion(string path, string assemblyName)
     {
-        foreach (string candidate in new[] { path, Path.ChangeExtension(path, ".dll") })
+        if (!File.Exists(path)) return null;
+        foreach (string candidate in new[] { path, Path.Combine(Path.GetDirectoryName(path) ?? "", assemblyName + ".dll") })
         {
             if (!File.Exists(candidate)) continue;
             AssemblyName name;
@@ -59,9 +61,16 @@ internal static class NotesProcess
         catch (Exception error) when (error is IOException || error is ArgumentException) { return new Version(0, 0, 0, 0); }
     }
 
+    private const int WM_CLOSE = 0x0010;
+    private delegate bool WindowEnumProc(IntPtr window, IntPtr data);
+    [DllImport("user32.dll")] private static extern bool EnumWindows(WindowEnumProc callback, IntPtr data);
+    [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
+    [DllImport("user32.dll")] private static extern bool PostMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam);
+
     /// <summary>
     /// Asks the legacy copies of the program that share this profile to save and exit (a close
-    /// message to their windows). False while one still runs.
+    /// message to each of their top-level windows, hidden ones too, as a copy in the tray has no
+    /// main window). False while one still runs.
     /// </summary>
     internal static bool CloseLegacyVersions(bool interactive)
     {
@@ -71,7 +80,13 @@ internal static class NotesProcess
             .Where(process => process.Id != current.Id && process.SessionId == current.SessionId && !IsCurrentProgram(process)).ToArray();
         try
         {
-            foreach (Process process in legacy) process.CloseMainWindow();
+            var ids = legacy.Select(process => (uint)process.Id).ToHashSet();
+            EnumWindows((window, _) =>
+            {
+                GetWindowThreadProcessId(window, out uint processId);
+                if (ids.Contains(processId)) PostMessage(window, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
+                return true;
+            }, IntPtr.Zero);
             TimeSpan wait = interactive ? InteractiveWait : QuietWait;
             return legacy.All(process => process.WaitForExit((int)wait.TotalMilliseconds));
         }
