@@ -6,6 +6,8 @@ using Application = System.Windows.Application;
 using DispatcherUnhandledExceptionEventArgs = System.Windows.Threading.DispatcherUnhandledExceptionEventArgs;
 using StartupEventArgs = System.Windows.StartupEventArgs;
 using ExitEventArgs = System.Windows.ExitEventArgs;
+using SessionEndingCancelEventArgs = System.Windows.SessionEndingCancelEventArgs;
+using DesktopSession = VelleTix.utils.DesktopSession;
 
 namespace VelleTix.Windows {
     /// <summary>Owns process-wide desktop services and shuts them down in dependency order.</summary>
@@ -42,8 +44,13 @@ namespace VelleTix.Windows {
                 instance.ReplaceRequested += runtime.Replace; runtime.Start(startup);
                 // A trial start that cannot be confirmed exits with code 1 after the runtime has
                 // started.
-                if (trialId != null && !InstalledUpdate.ConfirmStartup(trialId)) { Shutdown(1); }
-            } catch (Exception error) { Program.LogError(error); if (trialId == null) { DesktopDialog.Show("无法启动小羊便签", error.Message); } Shutdown(1); }
+                if (trialId != null && !InstalledUpdate.ConfirmStartup(trialId)) { runtime.KeepSession(); Shutdown(1); }
+            } catch (Exception error) { Program.LogError(error); if (trialId == null) { DesktopDialog.Show("无法启动小羊便签", error.Message); } DesktopSession.Exiting = true; Shutdown(1); }
+        }
+
+        protected override void OnSessionEnding(SessionEndingCancelEventArgs e) {
+            base.OnSessionEnding(e);
+            if (!e.Cancel && runtime != null) runtime.KeepSession();
         }
 
         protected override void OnExit(ExitEventArgs e) {

@@ -1585,7 +1585,7 @@ internal partial class NoteWindow : Window, ICloudNote
             NoteMetadata saved = LoadSavedDocument();
             NotePlacement.Restore(this, saved);
             // A pin state that was never stored loads as unpinned.
-            Topmost = saved.Pinned == true;
+            PinButton.IsChecked = Topmost = saved.Pinned == true;
         }
         else
         {

@@ -184,7 +184,10 @@ internal sealed class NoteWorkspace
         if (!windows.All(window => window.SaveCurrentNoteSafe())) throw new IOException("便签尚未保存，请稍后再恢复。");
         if (Storage.SameContents(source, path)) return false;
         NoteLocalHistory.ApplyRestore(path, source, () => Storage.Write(path, temp => File.Copy(source, temp)));
-        NoteIndex.UpdateFromText(path, Repository.ReadPreview(path));
+        // The file is replaced: a preview that can't be read (too large, unreadable RTF) only
+        // leaves the index to the catalog's next scan.
+        try { NoteIndex.UpdateFromText(path, Repository.ReadPreview(path)); }
+        catch (Exception error) { Program.LogError(error); }
         foreach (NoteWindow window in windows.Where(window => string.Equals(window.FilePath, path, StringComparison.OrdinalIgnoreCase)))
             window.ReloadCloud();
         CloudSync.Current?.Saved(path);

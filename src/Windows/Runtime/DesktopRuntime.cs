@@ -229,6 +229,16 @@ namespace VelleTix.Windows.Runtime
 			app.Shutdown();
 			return true;
 		}
+		/// <summary>
+		/// Windows ends the session or a trial start is abandoned: the snapshot is taken before the
+		/// windows close, as TryExit does, and their closing records nothing.
+		/// </summary>
+		internal void KeepSession()
+		{
+			if (DesktopSession.Exiting) return;
+			notes.Remember();
+			DesktopSession.Exiting = true;
+		}
 		public void Dispose()
 		{
 			// Unsubscribes from the static event first so no retries are posted during teardown.
