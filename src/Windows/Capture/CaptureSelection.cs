@@ -16,7 +16,9 @@ using Rectangle = System.Drawing.Rectangle;
 /// The full-screen overlay over a frozen snapshot: drag to select, then pick a tool on the
 /// toolbar under the selection. The choice goes to complete with the cropped image, the selected
 /// area (physical screen pixels) and an action that closes the overlay; Esc, a right click and
-/// Dispose complete with a null image.
+/// Dispose complete with a null image. Once an editor is attached (AttachEditor), these, and the
+/// overlay closing by any other way than that action, complete again with a null image, so the
+/// workspace closes the editor.
 /// </summary>
 internal sealed class CaptureSelection : IDisposable
 {
@@ -32,6 +34,9 @@ internal sealed class CaptureSelection : IDisposable
     private ScreenSnapshot snapshot;
     private System.Windows.Point? anchor;
     private Int32Rect selected;
+    private Matrix toDevice = Matrix.Identity;
+    private Rectangle toolbarArea;
+    private bool editorAttached;
     private bool completed;
     private bool closed;
 
@@ -79,10 +84,10 @@ internal sealed class CaptureSelection : IDisposable
         CaptureScreen.Position(window, snapshot.Bounds);
         // The canvas works in physical pixels whatever the DPI of the monitor the window is on;
         // the window's own size is set to match, as PinnedImageWindow does, and placed again.
-        Matrix device = PresentationSource.FromVisual(window)?.CompositionTarget?.TransformToDevice ?? Matrix.Identity;
-        surface.LayoutTransform = new ScaleTransform(1 / device.M11, 1 / device.M22);
-        window.Width = snapshot.Bounds.Width / device.M11;
-        window.Height = snapshot.Bounds.Height / device.M22;
+        toDevice = PresentationSource.FromVisual(window)?.CompositionTarget?.TransformToDevice ?? Matrix.Identity;
+        surface.LayoutTransform = new ScaleTransform(1 / toDevice.M11, 1 / toDevice.M22);
+        window.Width = snapshot.Bounds.Width / toDevice.M11;
+        window.Height = snapshot.Bounds.Height / toDevice.M22;
         CaptureScreen.Position(window, snapshot.Bounds);
         window.Show();
         window.Activate();
@@ -100,8 +105,8 @@ internal sealed class CaptureSelection : IDisposable
         owner = IntPtr.Zero;
         if (closed || toolbar == null || snapshot == null) return false;
         this.use = use ?? throw new ArgumentNullException(nameof(use));
-        var local = new Rect(Canvas.GetLeft(toolbar), Canvas.GetTop(toolbar), toolbar.ActualWidth, toolbar.ActualHeight);
-        toolbarBounds = new Rectangle(snapshot.Bounds.X + (int)local.X, snapshot.Bounds.Y + (int)local.Y, (int)Math.Ceiling(local.Width), (int)Math.Ceiling(local.Height));
+        editorAttached = true;
+        toolbarBounds = toolbarArea;
         owner = new WindowInteropHelper(window).Handle;
         return true;
     }
@@ -131,17 +136,18 @@ internal sealed class CaptureSelection : IDisposable
         if (selected.Width < 2 || selected.Height < 2) { selected = Int32Rect.Empty; UpdateShade(); return; }
         surface.Cursor = Cursors.Arrow;
         use = Choose;
-        toolbar = new CaptureToolbar(tool => use(tool), false);
+        // Scaled back to its normal size on the physical-pixel canvas.
+        toolbar = new CaptureToolbar(tool => use(tool), false) { LayoutTransform = new ScaleTransform(toDevice.M11, toDevice.M22) };
         surface.Children.Add(toolbar);
         toolbar.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-        Size size = toolbar.DesiredSize;
-        // Under the selection's right edge when it fits, else above it, else inside.
-        double x = Math.Max(0, Math.Min(selected.X + selected.Width - size.Width, surface.Width - size.Width));
-        double y = selected.Y + selected.Height + 6;
-        if (y + size.Height > surface.Height) y = selected.Y - size.Height - 6;
-        if (y < 0) y = selected.Y + selected.Height - size.Height - 6;
-        Canvas.SetLeft(toolbar, x);
-        Canvas.SetTop(toolbar, y);
+        var size = new System.Drawing.Size((int)Math.Ceiling(toolbar.DesiredSize.Width), (int)Math.Ceiling(toolbar.DesiredSize.Height));
+        Rectangle area = ScreenArea();
+        // Under the selection's right edge when it fits, else above it, within the work area of
+        // the selection's display.
+        Rectangle work = CaptureScreen.DisplayNear(new System.Drawing.Point(area.Left + area.Width / 2, area.Top + area.Height / 2), displays).WorkArea;
+        toolbarArea = FloatingCaptureToolbar.Place(area, size, work, (int)Math.Round(8 * toDevice.M22));
+        Canvas.SetLeft(toolbar, toolbarArea.X - snapshot.Bounds.X);
+        Canvas.SetTop(toolbar, toolbarArea.Y - snapshot.Bounds.Y);
         toolbar.UpdateLayout();
     }
 
@@ -152,14 +158,16 @@ internal sealed class CaptureSelection : IDisposable
         completed = true;
         var image = new CroppedBitmap(snapshot.Image, selected);
         image.Freeze();
-        var area = new Rectangle(snapshot.Bounds.X + selected.X, snapshot.Bounds.Y + selected.Y, selected.Width, selected.Height);
-        complete(image, area, tool, Close);
+        complete(image, ScreenArea(), tool, Close);
     }
+
+    private Rectangle ScreenArea() => new(snapshot.Bounds.X + selected.X, snapshot.Bounds.Y + selected.Y, selected.Width, selected.Height);
 
     private void Cancel()
     {
-        if (completed) { Close(); return; }
+        if (completed && !editorAttached) { Close(); return; }
         completed = true;
+        editorAttached = false;
         complete(null, Rectangle.Empty, CaptureTool.Cancel, Close);
     }
 
@@ -188,6 +196,7 @@ internal sealed class CaptureSelection : IDisposable
 
     private void Close()
     {
+        editorAttached = false;
         if (closed) return;
         closed = true;
         window?.Close();

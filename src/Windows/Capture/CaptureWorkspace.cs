@@ -823,7 +823,7 @@ internal sealed class FloatingCaptureToolbar : Window
     /// </summary>
     internal void CloseWithOwner() { if (!closed) Close(); }
 
-    private static Rectangle Place(Rectangle image, System.Drawing.Size toolbar, Rectangle workArea, int gap)
+    internal static Rectangle Place(Rectangle image, System.Drawing.Size toolbar, Rectangle workArea, int gap)
     {
         // The toolbar is right-aligned with the image and kept inside the work area.
         int left = Math.Max(workArea.Left, Math.Min(image.Right - toolbar.Width, workArea.Right - toolbar.Width));
