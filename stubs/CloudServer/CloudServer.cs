@@ -1,7 +1,8 @@
 // Stand-in for the maker's cloud service, which can't be had: sign-in (any address and password
 // get an account), notes with revisions, history and conflicts, todos, attachments, same-account
-// transfer receivers, pickup codes, announcements, update.json and the website pages of the
-// browser handoffs. Everything lives in memory for as long as the process runs.
+// transfer receivers, pickup codes, the website pages of the browser handoffs, and the website's
+// files (update.json, updates/<version>/..., announcements.json, pages) from a folder given at
+// start. Everything else lives in memory for as long as the process runs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,11 +30,12 @@ public sealed class CloudServer : IAsyncDisposable
     private readonly object gate = new();
     private readonly Dictionary<string, Account> accounts = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, Grant> accessTokens = new(), refreshTokens = new();
+    private readonly Dictionary<string, (string RequestId, IResult Answer)> spentRefreshTokens = new();
     private readonly Dictionary<string, Account> handoffCodes = new();
     private readonly Dictionary<string, (string Challenge, Account User)> registrations = new();
     private readonly Dictionary<string, Receiver> receivers = new();
     private readonly Dictionary<string, Pickup> pickups = new();
-    private readonly string started = DateTime.UtcNow.ToString("O");
+    private readonly string site;
 
     private sealed class Account
     {
@@ -67,17 +69,22 @@ public sealed class CloudServer : IAsyncDisposable
         internal DateTime Expires;
     }
 
-    private CloudServer(WebApplication app) { this.app = app; }
+    private CloudServer(WebApplication app, string site) { this.app = app; this.site = site; }
 
     public int Port { get; private set; }
 
-    public static X509Certificate2 CreateCertificate()
+    /// <summary>
+    /// A self-signed certificate for localhost, 127.0.0.1 and host (a name or an address).
+    /// </summary>
+    public static X509Certificate2 CreateCertificate(string host = null)
     {
         using RSA rsa = RSA.Create(2048);
-        var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var request = new CertificateRequest("CN=" + (host ?? "localhost"), rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddDnsName("localhost");
         names.AddIpAddress(IPAddress.Loopback);
+        if (IPAddress.TryParse(host, out IPAddress address)) names.AddIpAddress(address);
+        else if (host != null) names.AddDnsName(host);
         request.CertificateExtensions.Add(names.Build());
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
         using X509Certificate2 created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
@@ -85,14 +92,23 @@ public sealed class CloudServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// Listens on 127.0.0.1 with HTTPS; port 0 takes a free one.
+    /// Listens with HTTPS on 127.0.0.1, or on host (an address, or a name: then on every
+    /// address); port 0 takes a free one. site, when given, is the folder the website's files are
+    /// served from.
     /// </summary>
-    public static async Task<CloudServer> StartAsync(int port, X509Certificate2 certificate)
+    public static async Task<CloudServer> StartAsync(int port, X509Certificate2 certificate, string host = null, string site = null)
     {
         WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(options => options.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate)));
-        var server = new CloudServer(builder.Build());
+        IPAddress address = host == null ? IPAddress.Loopback : IPAddress.TryParse(host, out IPAddress parsed) ? parsed : IPAddress.IPv6Any;
+        builder.WebHost.ConfigureKestrel(options => options.Listen(address, port, listen => listen.UseHttps(certificate)));
+        var server = new CloudServer(builder.Build(), site == null ? null : Path.GetFullPath(site));
+        if (server.site != null)
+        {
+            var files = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(server.site);
+            server.app.UseDefaultFiles(new DefaultFilesOptions { FileProvider = files });
+            server.app.UseStaticFiles(new StaticFileOptions { FileProvider = files, ServeUnknownFileTypes = true });
+        }
         server.Map();
         await server.app.StartAsync();
         server.Port = new Uri(server.app.Urls.First()).Port;
@@ -116,9 +132,14 @@ public sealed class CloudServer : IAsyncDisposable
         });
         Api("POST", "/auth/desktop/refresh", (context, body) =>
         {
-            string token = body["refreshToken"]?.GetValue<string>();
-            if (token == null || !refreshTokens.Remove(token, out Grant grant)) return Error(401, "invalid_refresh", "登录已失效，请重新登录。");
-            return Session(grant.User, grant.DeviceName, grant.SessionId);
+            string token = body["refreshToken"]?.GetValue<string>(), requestId = body["requestId"]?.GetValue<string>();
+            // A refresh repeated with its request id (after a lost reply) gets the same answer.
+            if (token != null && spentRefreshTokens.TryGetValue(token, out var spent))
+                return spent.RequestId != null && spent.RequestId == requestId ? spent.Answer : Error(401, "refresh_reused", "登录凭据已被使用，请重新登录。");
+            if (token == null || !refreshTokens.Remove(token, out Grant grant)) return Error(401, "session_revoked", "登录已失效，请重新登录。");
+            IResult answer = Session(grant.User, grant.DeviceName, grant.SessionId);
+            spentRefreshTokens[token] = (requestId, answer);
+            return answer;
         });
         Api("POST", "/auth/desktop/upgrade", (context, body) => Signed(context, grant => Session(grant.User, body["deviceName"]?.GetValue<string>())));
         Api("POST", "/auth/desktop/logout", (context, body) =>
@@ -152,13 +173,11 @@ public sealed class CloudServer : IAsyncDisposable
         {
             ["syncBootstrapVersion"] = 1, ["todoSyncVersion"] = 2, ["inlineImageAttachmentsVersion"] = 1, ["noteCreationTimeVersion"] = 1,
         }));
-        Api("GET", "/announcements", (context, body) => Ok(new JsonObject
-        {
-            ["announcements"] = new JsonArray(new JsonObject
-            {
-                ["id"] = "stand-in", ["title"] = "本地测试服务", ["body"] = "这是本机的云端替身服务，数据只保存在内存里。", ["publishedAt"] = started,
-            }),
-        }));
+        // The site's announcements.json, read at each request; none without it.
+        Api("GET", "/announcements", (context, body) =>
+            site != null && File.Exists(Path.Combine(site, "announcements.json"))
+                ? Results.Text(File.ReadAllText(Path.Combine(site, "announcements.json")), "application/json")
+                : Ok(new JsonObject { ["announcements"] = new JsonArray() }));
         Api("POST", "/sync/push", (context, body) => Signed(context, grant =>
         {
             var results = new JsonArray();
@@ -317,12 +336,11 @@ public sealed class CloudServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// The website: update.json and the one page the browser handoffs open (sign-up for the
-    /// desktop, and the profile after the desktop vouched for the browser).
+    /// The website page the browser handoffs open (sign-up for the desktop, and the profile after
+    /// the desktop vouched for the browser); the site folder's files take precedence.
     /// </summary>
     private void MapWebsite()
     {
-        app.MapGet("/update.json", () => Results.Json(new { version = "1.0.0", summary = new[] { "本地测试服务没有新版本。" } }));
         app.MapGet("/login/", () => Results.Content(LoginPage, "text/html; charset=utf-8"));
         app.MapPost("/stub/register", async context =>
         {
@@ -455,7 +473,7 @@ public sealed class CloudServer : IAsyncDisposable
     {
         string header = context.Request.Headers.Authorization.FirstOrDefault() ?? "";
         if (!header.StartsWith("Bearer ", StringComparison.Ordinal) || !accessTokens.TryGetValue(header.Substring(7), out Grant grant))
-            return Error(401, "invalid_token", "登录已失效，请重新登录。");
+            return Error(401, "session_revoked", "登录已失效，请重新登录。");
         if (grant.Expires <= DateTime.UtcNow) return Error(401, "access_expired", "登录凭据已过期。");
         return handle(grant);
     }

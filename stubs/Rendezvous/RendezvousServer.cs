@@ -24,13 +24,16 @@ public sealed class RendezvousServer : IDisposable
         internal DateTime LastSeen;
     }
 
-    public RendezvousServer(int port)
+    /// <summary>
+    /// Listens on address (default 127.0.0.1) and the IPv6 loopback.
+    /// </summary>
+    public RendezvousServer(int port, IPAddress address = null)
     {
         var listener = new EventBasedNetListener();
         listener.NetworkReceiveUnconnectedEvent += (remote, reader, type) => Receive(remote, reader.GetRemainingBytes());
         listener.ConnectionRequestEvent += request => request.Reject();
         manager = new NetManager(listener) { UnconnectedMessagesEnabled = true, UnsyncedEvents = true };
-        if (!manager.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, port)) throw new InvalidOperationException("port " + port + " is in use");
+        if (!manager.Start(address ?? IPAddress.Loopback, IPAddress.IPv6Loopback, port)) throw new InvalidOperationException("port " + port + " is in use");
     }
 
     public int Port => manager.LocalPort;
