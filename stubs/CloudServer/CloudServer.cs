@@ -175,9 +175,10 @@ public sealed class CloudServer : IAsyncDisposable
         }));
         // The site's announcements.json, read at each request; none without it.
         Api("GET", "/announcements", (context, body) =>
-            site != null && File.Exists(Path.Combine(site, "announcements.json"))
-                ? Results.Text(File.ReadAllText(Path.Combine(site, "announcements.json")), "application/json")
-                : Ok(new JsonObject { ["announcements"] = new JsonArray() }));
+        {
+            string file = site == null ? null : Path.Combine(site, "announcements.json");
+            return File.Exists(file) ? Results.Text(File.ReadAllText(file), "application/json") : Ok(new JsonObject { ["announcements"] = new JsonArray() });
+        });
         Api("POST", "/sync/push", (context, body) => Signed(context, grant =>
         {
             var results = new JsonArray();
