@@ -80,7 +80,8 @@ internal static class CaptureOcr
     private static async Task<JObject> PostAsync(string url, HttpContent content, CancellationToken token)
     {
         using HttpResponseMessage response = await Http.PostAsync(url, content, token).ConfigureAwait(false);
-        response.EnsureSuccessStatusCode();
+        // The token endpoint refuses wrong keys with 401 and the reason in its body.
+        if (response.StatusCode != System.Net.HttpStatusCode.Unauthorized) response.EnsureSuccessStatusCode();
         return JObject.Parse(await response.Content.ReadAsStringAsync(token).ConfigureAwait(false));
     }
 }
