@@ -77,6 +77,11 @@ sealed class NoteRepository
                             File.Copy(candidate, staging);
                             File.Replace(staging, path, path + ".damaged-" + id);
                         }
+                        catch (Exception repairFailure) when (repairFailure is IOException || repairFailure is UnauthorizedAccessException)
+                        {
+                            // The backup copy was read successfully, so a failed repair is only logged.
+                            Program.LogError(repairFailure);
+                        }
                         finally
                         {
                             if (File.Exists(staging))
