@@ -75,8 +75,16 @@ internal static class Storage
                 // then overwritten by the backup. Incognito writes nothing.
                 if (candidate != path && restoreBackup && !Incognito)
                 {
-                    if (File.Exists(path)) File.Copy(path, path + ".damaged-" + Guid.NewGuid().ToString("N"));
-                    File.Copy(candidate, path, true);
+                    try
+                    {
+                        if (File.Exists(path)) File.Copy(path, path + ".damaged-" + Guid.NewGuid().ToString("N"));
+                        File.Copy(candidate, path, true);
+                    }
+                    catch (Exception repairFailure) when (repairFailure is IOException || repairFailure is UnauthorizedAccessException)
+                    {
+                        // The backup was read successfully, so a failed repair is only logged.
+                        Program.LogError(repairFailure);
+                    }
                 }
                 return value;
             }
