@@ -48,6 +48,9 @@ public class NotesTests
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path), "state.json.damaged-*"));
         Storage.Write(path, temp => File.WriteAllText(temp, "[3]"), false);
         Assert.Equal("[1]", File.ReadAllText(path + ".bak"));
+        // A main file held open by another writer can be neither read nor repaired: the backup is still read.
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Equal(new[] { 1 }, Storage.ReadJson(path, () => new int[0]));
     }
 
     [Fact]
