@@ -565,7 +565,7 @@ namespace VelleTix.Windows.Notes
             string title = preview.Title;
             // The index marks an empty note with this title. It is shown as plain text in muted
             // ink.
-            bool untitled = title == "（空便签）";
+            bool untitled = title == NoteIndex.EmptyTitle;
             if (untitled)
                 title = "空便签";
             title = cloud?.DisplayTitle(name, title) ?? title;

@@ -165,7 +165,7 @@ namespace VelleTix.Windows.Runtime
                 }
                 // Confirms the new version starts; on failure it rolls back and throws, so the
                 // registry version is refreshed only after a confirmed start.
-                ConfirmOrRestore(staging, destination, addedFiles, TimeSpan.FromSeconds(60), "Global\\VelleTixWpf-Desktop", DesktopInstance.DefaultProfile);
+                ConfirmOrRestore(staging, destination, addedFiles, TimeSpan.FromSeconds(60), DesktopInstance.MachineInstanceName, DesktopInstance.DefaultProfile);
                 RefreshInstalledVersion(installed);
                 exitCode = 0;
             }

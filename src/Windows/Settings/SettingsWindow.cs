@@ -584,9 +584,9 @@ namespace VelleTix.Windows.Settings {
                     // raw text and preview size put back afterwards. For example, "custom:99"
                     // restores "99" and its size error reappears. The preview size is set first
                     // because the text change reads it to enable the steppers.
-                    if (fontPreviewSize != null && fontSize?.StartsWith("custom:", StringComparison.Ordinal) == true) {
+                    if (fontPreviewSize != null && fontSize?.StartsWith(NoteFormatting.CustomSizePrefix, StringComparison.Ordinal) == true) {
                         bodySample.FontSize = fontPreviewSize.Value;
-                        sizeInput.Text = fontSize.Substring("custom:".Length);
+                        sizeInput.Text = fontSize.Substring(NoteFormatting.CustomSizePrefix.Length);
                     }
                     PickChoice(listStyle, Lookup(ListStyle)); (colorOptions.FirstOrDefault(option => object.Equals(option.Tag, Lookup(EmphasisColor))) ?? colorOptions[0]).IsChecked = true;
                 }
@@ -912,9 +912,9 @@ namespace VelleTix.Windows.Settings {
         /// still differs and the error stays visible.
         /// </summary>
         private string FontSizeSetting() {
-            if (!NoteFormatting.TryBodySize(sizeInput.Text, out int size)) return "custom:" + sizeInput.Text;
+            if (!NoteFormatting.TryBodySize(sizeInput.Text, out int size)) return NoteFormatting.CustomSizePrefix + sizeInput.Text;
             string value = size.ToString(CultureInfo.InvariantCulture);
-            if (!NoteFormatting.BodyFontSizes.Contains(size)) return "custom:" + value;
+            if (!NoteFormatting.BodyFontSizes.Contains(size)) return NoteFormatting.CustomSizePrefix + value;
             return value;
         }
 
