@@ -93,11 +93,11 @@ namespace VelleTix.Windows.Transfer
                 {
                     try
                     {
-                        var c = await pickup.RegisterAsync(offerId, token);
-                        Code = c.Code; SetStatus("请把取件码发给接收方。");
+                        var registration = await pickup.RegisterAsync(offerId, token);
+                        Code = registration.Code; SetStatus("请把取件码发给接收方。");
                         // The code is cleared once the receiver has claimed it, because it cannot
                         // be used again.
-                        string key = await pickup.WaitForReceiverAsync(offerId, c.ExpiresIn, token); Code = null;
+                        string key = await pickup.WaitForReceiverAsync(offerId, registration.ExpiresIn, token); Code = null;
                         SetStatus("正在连接接收方…");
                         using (IFileTransferConnection wire = await FileTransferP2p.ConnectAsync(key, token))
                         using (IFileTransferConnection connection = await EncryptedFileTransfer.OpenAsync(

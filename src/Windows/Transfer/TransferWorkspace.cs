@@ -236,18 +236,18 @@ internal sealed class TransferWorkspace : IDisposable
         if (action is not null)
         {
             // The button is added only when there is an action. Its text may be null.
-            var button1 = new Button { Content = button, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 5, 0, 0), MinHeight = 26 };
-            button1.SetResourceReference(Control.BackgroundProperty, "CardTheme.Field");
-            button1.SetResourceReference(Control.ForegroundProperty, "CardTheme.Ink");
-            button1.SetResourceReference(Control.BorderBrushProperty, "CardTheme.Line");
-            button1.Click += (_, _) =>
+            var actionButton = new Button { Content = button, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 5, 0, 0), MinHeight = 26 };
+            actionButton.SetResourceReference(Control.BackgroundProperty, "CardTheme.Field");
+            actionButton.SetResourceReference(Control.ForegroundProperty, "CardTheme.Ink");
+            actionButton.SetResourceReference(Control.BorderBrushProperty, "CardTheme.Line");
+            actionButton.Click += (_, _) =>
             {
                 // The notice closes before the action runs, so an action that opens a new notice
                 // keeps it.
                 notification.Close();
                 action();
             };
-            stack.Children.Add(button1);
+            stack.Children.Add(actionButton);
         }
         var border = new Border
         {
